@@ -39,11 +39,17 @@ namespace ObsaZa {
             statusHelp.Text = "2026 Medicare ground ambulance · Offline calculation · Not affiliated with CMS";
             status.Items.Add(statusMode);
             status.Items.Add(statusHelp);
+            var menu = new MenuStrip();
+            menu.Items.Add("Calculator", null, (s, e) => Navigate("calculator"));
+            menu.Items.Add("Help", null, (s, e) => Navigate("help"));
+            menu.Items.Add("Register…", null, (s, e) => Register());
             web.Dock = DockStyle.Fill;
             web.DefaultBackgroundColor = Color.FromArgb(239, 244, 248);
             Controls.Add(web);
             Controls.Add(status);
             status.Dock = DockStyle.Bottom;
+            Controls.Add(menu);
+            MainMenuStrip = menu;
             UpdateStatus();
             Shown += async (s, e) => await InitializeWebAsync();
         }
