@@ -147,7 +147,7 @@ namespace Microsoft.Web.WebView2.Core {
                 type = extension == ".html" ? "text/html" : extension == ".js" ? "text/javascript"
                     : extension == ".css" ? "text/css" : "application/octet-stream";
                 if (type == "text/html")
-                    bytes = Encoding.UTF8.GetBytes(new Regex("<head[^>]*>").Replace(Encoding.UTF8.GetString(bytes), "$0" + Bridge, 1));
+                    bytes = Encoding.UTF8.GetBytes(new Regex(@"<head(\s[^>]*)?>").Replace(Encoding.UTF8.GetString(bytes), "$0" + Bridge, 1));
             }
             context.Response.ContentType = type + "; charset=utf-8";
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
