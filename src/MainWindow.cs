@@ -56,7 +56,7 @@ namespace ObsaZa {
 
         private void UpdateStatus() {
             statusMode.Text = license.Edition == "demo"
-                ? "TRIAL — " + TrialUsage.Remaining + " of 5 uses left — User ID: " + license.UserId
+                ? "TRIAL — " + TrialUsage.Remaining + " of " + TrialUsage.Limit + " uses left — User ID: " + license.UserId
                 : "REGISTERED — User ID: " + license.UserId + " | Full Calculator";
         }
 
